@@ -101,7 +101,8 @@ namespace TivoPublisherForWHS
                 thrListenForBeacons.Start();
 
                 beaconTimerCallback = new TimerCallback(OnTimerCallback);
-                beaconTimer = new System.Threading.Timer(beaconTimerCallback, null, 0, beaconTimerInterval);
+                // ReadConfiguration sends the start's beacon once the port is known; the timer sends the rest
+                beaconTimer = new System.Threading.Timer(beaconTimerCallback, null, beaconTimerInterval, beaconTimerInterval);
             } catch (Exception exp) {
                 eventwriter.Write(exp.ToString(),EventLogEntryType.Error);
         } finally {
@@ -182,8 +183,10 @@ namespace TivoPublisherForWHS
         s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
         s.Bind(new IPEndPoint(IPAddress.Parse(this.GetServerIPAddress()), 0));
 
-        // send the datagram
-        udp.Send(byteData, byteData.Length, new IPEndPoint(IPAddress.Broadcast, TIVO_BEACON_SOCKET));
+        // send the datagram to the configured destination, the broadcast address by default
+        Registry reg = new Registry();
+        IPAddress beaconAddress = IPAddress.Parse(reg.GetRegistryValue("beaconAddress", IPAddress.Broadcast.ToString()));
+        udp.Send(byteData, byteData.Length, new IPEndPoint(beaconAddress, TIVO_BEACON_SOCKET));
                 udp.Close();
       }
       catch (SocketException exp)

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Microsoft.Win32;
+using TivoPublisherForWHS;
+using Xunit;
+
+namespace TivoPublisherForWHS.Tests
+{
+    /// <summary>
+    /// One service for the whole run, started as DebugStart starts it, with the settings of a run
+    /// on this machine in the run's own registry folder and roots under its own HOME. The first
+    /// start finds the beacon port taken by the test's own listener, which receives the start's
+    /// beacon; the second start listens for beacons itself.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        public const int Port = 6123;
+        public const string ProductKey = @"Software\evvabex.net\TivoPublisherForWHS";
+        public readonly string Home = Environment.GetEnvironmentVariable("HOME");
+        public readonly TivoPublisher Service;
+        public readonly string StartBeacon;
+
+        public ServiceFixture()
+        {
+            foreach (string folder in new string[] { "Music", "Pictures", "Videos" })
+            {
+                Directory.CreateDirectory(Path.Combine(Home, folder));
+            }
+            SetSetting("local", "true");
+            SetSetting("beaconAddress", "127.0.0.1");
+            SetSetting("port", Port.ToString());
+            SetSetting("LogFile", Path.Combine(Home, "service.log"));
+            SetSetting("DetailedLog", "true");
+            SetSetting("MusicContainerName", "Test Music");
+            SetSetting("PhotosContainerName", "Test Photos");
+            SetSetting("VideosContainerName", "Test Videos");
+
+            Service = new TivoPublisher();
+            using (UdpClient listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 2190)))
+            {
+                listener.Client.ReceiveTimeout = 15000;
+                Service.DebugStart();
+                IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                StartBeacon = Encoding.ASCII.GetString(listener.Receive(ref from));
+            }
+            Service.DebugStart();
+        }
+
+        public string MusicRoot { get { return Path.Combine(Home, "Music"); } }
+        public string PhotosRoot { get { return Path.Combine(Home, "Pictures"); } }
+        public string VideosRoot { get { return Path.Combine(Home, "Videos"); } }
+
+        public static void SetSetting(string name, string value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ProductKey))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        public static string Get(string pathAndQuery)
+        {
+            using (WebClient client = new WebClient())
+            {
+                return client.DownloadString("http://127.0.0.1:" + Port + pathAndQuery);
+            }
+        }
+
+        public static XmlDocument GetXml(string pathAndQuery)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(Get(pathAndQuery));
+            return doc;
+        }
+
+        public void Dispose()
+        {
+            Service.DebugStop();
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
