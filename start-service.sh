@@ -12,6 +12,8 @@ reg() { mono "$here/stubs/reg/bin/Debug/net48/reg.exe" add 'HKLM\Software\evvabe
 reg local true
 reg beaconAddress 127.0.0.1
 reg port "$port"
+reg ffmpeg.exe "$here/stubs/ffmpeg/bin/Debug/net48/ffmpeg.exe"
+mono "$here/stubs/filetypes/bin/Debug/net48/filetypes.exe" > /dev/null
 mkdir -p "$HOME/Music" "$HOME/Pictures" "$HOME/Videos"
 cd "$here/002_TivoPublisherForWHS/bin/Debug/net48"
 exec xvfb-run -a mono-service --no-daemon -l:/tmp/tivopublisher.lock TivoPublisherForWHS.exe

@@ -467,9 +467,9 @@ namespace TivoPublisherForWHS
             if (filename.ToLower().EndsWith(".tivo"))
                 return true;
 
-            if (VideoCodec.ToLower() != "mpeg2video")
+            if (VideoCodecIn.ToLower() != "mpeg2video")
                 ret = false;
-            if (AudioCodec.ToLower() != "mp2" && AudioCodec.ToLower() != "ac3")
+            if (AudioCodecIn.ToLower() != "mp2" && AudioCodecIn.ToLower() != "ac3")
                 ret = false;
             // Without HD support the stream must be exactly 480 lines high with one of the listed
             // widths. With HD support, only the width is checked.

@@ -98,7 +98,7 @@ namespace TivoPublisherForWHS
                 // The path climbs from the content type to its extension and then to the file
                 // class. Each level's default value is the key name for the next, and the
                 // description falls back to the source format when a level is empty.
-                RegistryKey extKey = HKCR.OpenSubKey("\\MIME\\Database\\Content Type\\" + contentType);
+                RegistryKey extKey = HKCR.OpenSubKey("MIME\\Database\\Content Type\\" + contentType);
                 if (extKey != null)
                 {
                     extension = extKey.GetValue("Extension", "").ToString();
@@ -505,7 +505,7 @@ namespace TivoPublisherForWHS
                             string Title = r.Title;
                             // In flattened listings a title gets its folder prefix unless the file
                             // sits directly in the listed folder. For example, "Show\Episode 1".
-                            if (addOriginalFolderName && !realContainerPath.EndsWith("\\" + r.Folder))
+                            if (addOriginalFolderName && !realContainerPath.EndsWith(Path.DirectorySeparatorChar + r.Folder))
                             {
                                 Title = r.Folder + "\\" + Title;
                             }
@@ -1112,17 +1112,17 @@ namespace TivoPublisherForWHS
                 if (url.ToLower().StartsWith("/music"))
                 {
                     rootPath = GetRootPathFromContainer("music");
-                    tmpFileName = rootPath + HttpUtility.UrlDecode(url.Substring(6).Replace("/", "\\"));
+                    tmpFileName = rootPath + HttpUtility.UrlDecode(url.Substring(6).Replace('/', Path.DirectorySeparatorChar));
                 }
                 else if (url.ToLower().StartsWith("/photos"))
                 {
                     rootPath = GetRootPathFromContainer("photos");
-                    tmpFileName = rootPath + HttpUtility.UrlDecode(url.Substring(7).Replace("/", "\\"));
+                    tmpFileName = rootPath + HttpUtility.UrlDecode(url.Substring(7).Replace('/', Path.DirectorySeparatorChar));
                 }
                 else if (url.ToLower().StartsWith("/videos"))
                 {
                     rootPath = GetRootPathFromContainer("videos");
-                    tmpFileName = rootPath + HttpUtility.UrlDecode(url.Substring(7).Replace("/", "\\"));
+                    tmpFileName = rootPath + HttpUtility.UrlDecode(url.Substring(7).Replace('/', Path.DirectorySeparatorChar));
                 }
 
                 // The URL-decoded remainder is joined onto the share root, so a request whose path
@@ -1239,7 +1239,7 @@ namespace TivoPublisherForWHS
                 if (container.ToLower().StartsWith("/music"))
                 {
                     rootPath = GetRootPathFromContainer("music");
-                    path = rootPath + HttpUtility.UrlDecode(container.Substring(6).Replace("/", "\\"));
+                    path = rootPath + HttpUtility.UrlDecode(container.Substring(6).Replace('/', Path.DirectorySeparatorChar));
                     currentContainerType = "x-tivo-container/tivo-music";
                     fileName = "music";
                     supportedExtensions = ".LNK.MP3.M3U.WMA.WPL.FLAC.M4A.OGG";
@@ -1247,7 +1247,7 @@ namespace TivoPublisherForWHS
                 else if (container.ToLower().StartsWith("/photos"))
                 {
                     rootPath = GetRootPathFromContainer("photos");
-                    path = rootPath + HttpUtility.UrlDecode(container.Substring(7).Replace("/", "\\"));
+                    path = rootPath + HttpUtility.UrlDecode(container.Substring(7).Replace('/', Path.DirectorySeparatorChar));
                     currentContainerType = "x-tivo-container/tivo-photos";
                     fileName = "photos";
                     supportedExtensions = ".LNK.JPG.GIF.BMP.DIB.PNG";
@@ -1255,7 +1255,7 @@ namespace TivoPublisherForWHS
                 else if (container.ToLower().StartsWith("/videos"))
                 {
                     rootPath = GetRootPathFromContainer("videos");
-                    path = rootPath + HttpUtility.UrlDecode(container.Substring(7).Replace("/", "\\"));
+                    path = rootPath + HttpUtility.UrlDecode(container.Substring(7).Replace('/', Path.DirectorySeparatorChar));
                     currentContainerType = "x-tivo-container/tivo-videos";
                     fileName = "videos";
                     supportedExtensions = "*";
@@ -1621,8 +1621,9 @@ namespace TivoPublisherForWHS
                             sortBy = "Randomizer";
                             Random r = new Random(randomSeed);
 
-                            DataRow[] rows = itemds.TivoItemDataTable.Select();
-                            foreach (DataRow row in rows)
+                            // Rows, not Select(), keeps the order in which the rows were added,
+                            // which the same seed then shuffles the same way every time.
+                            foreach (DataRow row in itemds.TivoItemDataTable.Rows)
                             {
                                 TivoItemDataSet.TivoItemDataTableRow tablerow = (TivoItemDataSet.TivoItemDataTableRow)row;
                                 tablerow.Randomizer = r.Next();
@@ -1896,14 +1897,23 @@ namespace TivoPublisherForWHS
                 else
                 {
                     // Splitting ".LNK.JPG" on '.' leaves an empty first entry, which is skipped.
-                    // Each extension then needs a separate GetFiles call.
+                    // Each extension is then matched in turn, so the files come grouped by extension.
                     string[] extensions = supportedExtensions.Split(new char[] { '.' });
                     ArrayList list = new ArrayList();
+                    // Matched here without regard to case, as Windows matches "*.MP3", since
+                    // other systems match search patterns case-sensitively.
+                    FileInfo[] files = di.GetFiles("*", searchOption);
                     foreach (string ext in extensions)
                     {
                         if (ext.Length > 0)
                         {
-                            list.AddRange(di.GetFiles("*." + ext, searchOption));
+                            foreach (FileInfo file in files)
+                            {
+                                if (string.Compare(file.Extension, "." + ext, StringComparison.OrdinalIgnoreCase) == 0)
+                                {
+                                    list.Add(file);
+                                }
+                            }
                         }
                     }
 

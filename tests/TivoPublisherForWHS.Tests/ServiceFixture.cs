@@ -31,6 +31,9 @@ namespace TivoPublisherForWHS.Tests
             {
                 Directory.CreateDirectory(Path.Combine(Home, folder));
             }
+            Media.Make(MusicRoot, PhotosRoot, VideosRoot);
+            Run(Path.Combine(Stubs, "filetypes", "bin", "Debug", "net48", "filetypes.exe"));
+            SetSetting("ffmpeg.exe", Path.Combine(Stubs, "ffmpeg", "bin", "Debug", "net48", "ffmpeg.exe"));
             SetSetting("local", "true");
             SetSetting("beaconAddress", "127.0.0.1");
             SetSetting("port", Port.ToString());
@@ -51,6 +54,18 @@ namespace TivoPublisherForWHS.Tests
             Service.DebugStart();
         }
 
+        /// <summary>
+        /// The stand-ins' folder, beside tests/ in the checkout.
+        /// </summary>
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
+
+        public static void Run(string exe)
+        {
+            System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+        }
+
         public string MusicRoot { get { return Path.Combine(Home, "Music"); } }
         public string PhotosRoot { get { return Path.Combine(Home, "Pictures"); } }
         public string VideosRoot { get { return Path.Combine(Home, "Videos"); } }
@@ -69,6 +84,45 @@ namespace TivoPublisherForWHS.Tests
             {
                 return client.DownloadString("http://127.0.0.1:" + Port + pathAndQuery);
             }
+        }
+
+        /// <summary>
+        /// The status, content type and body of a request, with a Range from rangeStart when it is
+        /// not negative.
+        /// </summary>
+        public static HttpWebResponse Request(string pathAndQuery, int rangeStart, out byte[] body)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + pathAndQuery);
+            request.Timeout = 120000;
+            if (rangeStart >= 0)
+            {
+                request.AddRange(rangeStart);
+            }
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException e) { response = (HttpWebResponse)e.Response; }
+            using (MemoryStream copy = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(copy);
+                body = copy.ToArray();
+            }
+            response.Close();
+            return response;
+        }
+
+        public static XmlNodeList Titles(string query)
+        {
+            return GetXml("/TiVoConnect?Command=QueryContainer&Container=" + query).SelectNodes("/TiVoContainer/Item/Details/Title");
+        }
+
+        public static string Join(XmlNodeList nodes)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (XmlNode node in nodes)
+            {
+                text.Append(text.Length > 0 ? "|" : "").Append(node.InnerText);
+            }
+            return text.ToString();
         }
 
         public static XmlDocument GetXml(string pathAndQuery)
