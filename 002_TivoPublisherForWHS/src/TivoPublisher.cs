@@ -143,6 +143,10 @@ namespace TivoPublisherForWHS
         udp.Close();
         udp = null;
       }
+      if (udpListen != null)
+      {
+        udpListen.Close();
+      }
 
       eventwriter.Write("Service Stopping",EventLogEntryType.Information,false,"","");
     }
@@ -388,7 +392,8 @@ namespace TivoPublisherForWHS
                 }
                 break;
               case "flushserver":
-                context.Response.OutputStream.Flush();
+                // Close flushes the output and ends the response, so the request is answered
+                context.Response.OutputStream.Close();
                 break;
 
               case "queryserver":

@@ -41,7 +41,6 @@ namespace TivoPublisherForWHS
             // 
             // closeTimer
             // 
-            this.closeTimer.Enabled = true;
             this.closeTimer.Interval = 250;
             this.closeTimer.Tick += new System.EventHandler(this.closeTimer_Tick);
             // 
@@ -52,7 +51,17 @@ namespace TivoPublisherForWHS
             this.Name = "blockForm";
             this.ShowInTaskbar = false;
             this.Text = "TivoPublisherForWHS";
+            this.Load += new System.EventHandler(this.blockForm_Load);
             this.ResumeLayout(false);
+        }
+
+        /// <summary>
+        /// The timer starts on the thread that shows the dialog, whose message loop runs its
+        /// ticks.
+        /// </summary>
+        private void blockForm_Load(object sender, EventArgs e)
+        {
+            closeTimer.Start();
         }
 
         private void closeTimer_Tick(object sender, EventArgs e)

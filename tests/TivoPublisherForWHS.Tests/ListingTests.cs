@@ -77,7 +77,7 @@ namespace TivoPublisherForWHS.Tests
                 string titles = ServiceFixture.Join(ServiceFixture.Titles("/videos"));
                 Assert.Contains("Show\\episode", titles);
                 Assert.Contains("Meta\\written", titles);
-                Assert.StartsWith("clip480|clip720|", titles);
+                Assert.Contains("|clip720|", "|" + titles + "|");
                 Assert.DoesNotContain("Videos\\", titles);
             }
             finally

@@ -1,11 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using Microsoft.Win32;
 using TivoPublisherForWHS;
 using Xunit;
 
@@ -20,7 +20,6 @@ namespace TivoPublisherForWHS.Tests
     public class ServiceFixture : IDisposable
     {
         public const int Port = 6123;
-        public const string ProductKey = @"Software\evvabex.net\TivoPublisherForWHS";
         public readonly string Home = Environment.GetEnvironmentVariable("HOME");
         public readonly TivoPublisher Service;
         public readonly string StartBeacon;
@@ -66,16 +65,62 @@ namespace TivoPublisherForWHS.Tests
             process.WaitForExit();
         }
 
+        /// <summary>
+        /// Starts the service as mono-service runs it, on its own port, and waits until it
+        /// answers. The shared service keeps the beacon port, so this one only logs that. Mono
+        /// keeps the registry in files, so no setting is written until StopMonoService.
+        /// </summary>
+        public Process StartMonoService(int port)
+        {
+            ServiceFixture.SetSetting("port", port.ToString());
+            Process service = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Home, "service" + port + ".lock") + " \"" + typeof(TivoPublisher).Assembly.Location + "\"") { UseShellExecute = false });
+            QueryServerOnceListening(port);
+            return service;
+        }
+
+        /// <summary>
+        /// The QueryServer answer on that port, once something listens there (30 s at most).
+        /// </summary>
+        public static string QueryServerOnceListening(int port)
+        {
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    return new WebClient().DownloadString("http://127.0.0.1:" + port + "/TiVoConnect?Command=QueryServer");
+                }
+                catch (WebException)
+                {
+                    if (i == 60) { throw; }
+                }
+                Thread.Sleep(500);
+            }
+        }
+
+        /// <summary>
+        /// Stops it as mono-service is stopped, with SIGTERM, and sets the shared service's port
+        /// back.
+        /// </summary>
+        public bool StopMonoService(Process service, int port)
+        {
+            Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(Home, "service" + port + ".lock")).Trim()).WaitForExit();
+            bool stopped = service.WaitForExit(20000);
+            if (!stopped) { service.Kill(); }
+            ServiceFixture.SetSetting("port", Port.ToString());
+            return stopped;
+        }
+
         public string MusicRoot { get { return Path.Combine(Home, "Music"); } }
         public string PhotosRoot { get { return Path.Combine(Home, "Pictures"); } }
         public string VideosRoot { get { return Path.Combine(Home, "Videos"); } }
 
+        /// <summary>
+        /// Saved through the service's own Registry class, which serializes registry access
+        /// between threads.
+        /// </summary>
         public static void SetSetting(string name, string value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ProductKey))
-            {
-                key.SetValue(name, value);
-            }
+            new Registry().SaveRegistryValue(name, value);
         }
 
         public static string Get(string pathAndQuery)

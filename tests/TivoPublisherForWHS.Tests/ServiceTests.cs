@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using TivoPublisherForWHS;
 using Xunit;
@@ -23,31 +24,33 @@ namespace TivoPublisherForWHS.Tests
         }
 
         [Fact]
-        public void MonoServiceStartsTheServiceOnItsPortAndStopsIt()
+        public async Task MonoServiceStartsTheServiceAndItsStopAnswersABlockedRequest()
         {
-            string lockFile = Path.Combine(fixture.Home, "service.lock");
-            ServiceFixture.SetSetting("port", "6124");
-            Process service = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + lockFile + " \"" + typeof(TivoPublisher).Assembly.Location + "\"") { UseShellExecute = false });
-            try
-            {
-                string answer = null;
-                for (int i = 0; i < 60 && answer == null; i++)
-                {
-                    Thread.Sleep(500);
-                    try { answer = new WebClient().DownloadString("http://127.0.0.1:6124/TiVoConnect?Command=QueryServer"); }
-                    catch (WebException) { }
-                }
-                Assert.Contains("<TiVoServer>", answer);
+            Process service = fixture.StartMonoService(6124);
+            Assert.Contains("<TiVoServer>", ServiceFixture.QueryServerOnceListening(6124));
+            WebClient blocked = new WebClient();
+            Task<string> answer = blocked.DownloadStringTaskAsync("http://127.0.0.1:6124/TiVoConnect?Command=BlockUntilTerminate");
+            Thread.Sleep(2000);
+            Assert.False(answer.IsCompleted);
 
-                Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
-                Assert.True(service.WaitForExit(20000));
-                Assert.Throws<WebException>(() => new WebClient().DownloadString("http://127.0.0.1:6124/TiVoConnect?Command=QueryServer"));
-            }
-            finally
-            {
-                ServiceFixture.SetSetting("port", ServiceFixture.Port.ToString());
-                if (!service.HasExited) { service.Kill(); }
-            }
+            Assert.True(fixture.StopMonoService(service, 6124));
+            Assert.Equal("OK", await answer);
+            Assert.Throws<WebException>(() => new WebClient().DownloadString("http://127.0.0.1:6124/TiVoConnect?Command=QueryServer"));
+        }
+
+        [Fact]
+        public void AtStartTheServiceLaunchesHDPhotosWithItsAddress()
+        {
+            string launchPath = Path.Combine(fixture.Home, "hme");
+            Directory.CreateDirectory(launchPath);
+            File.Copy(Path.Combine(ServiceFixture.Stubs, "hdphotos", "launch.cmd"), Path.Combine(launchPath, "launch.cmd"), true);
+            ServiceFixture.SetSetting("EnableHDPhotos", "true");
+            ServiceFixture.SetSetting("HDPhotoLaunchPath", launchPath);
+            Process service = fixture.StartMonoService(6125);
+            fixture.StopMonoService(service, 6125);
+            ServiceFixture.SetSetting("EnableHDPhotos", "false");
+            string[] arguments = File.ReadAllLines(Path.Combine(launchPath, "launch.log"));
+            Assert.Equal(new string[] { "CALYPSO_HOST=127.0.0.1:6125/", "HDPHOTOS_TITLE=HD Photos on Windows Home Server", "TIVO_DESKTOP_LOGS=" + launchPath }, arguments);
         }
 
         [Fact]

@@ -20,6 +20,11 @@ namespace TivoPublisherForWHS
         
         private string _debugFile = string.Empty;
         private string _source = "TivoPublisherForWHS";
+        /// <summary>
+        /// Serializes the text log's appends, reads and deletion between threads, since each open
+        /// of the file shuts out other writers.
+        /// </summary>
+        private static readonly object logLock = new object();
 
         public EventWriter()
         {
@@ -54,18 +59,21 @@ namespace TivoPublisherForWHS
             }
 
             //write to the debug log
-            StreamWriter writer = File.AppendText(_debugFile);
-            try
+            lock (logLock)
             {
-                // Field order here must match the split indexes in GetLog: time, type, message,
-                // address, request.
-                string logEntry = string.Format("{0:G}|{1}|{2}|{3}|{4}", 
-                    DateTime.Now, entryType, message, address, request);
-                writer.WriteLine(logEntry);
-            }
-            finally
-            {
-                writer.Close();
+                StreamWriter writer = File.AppendText(_debugFile);
+                try
+                {
+                    // Field order here must match the split indexes in GetLog: time, type, message,
+                    // address, request.
+                    string logEntry = string.Format("{0:G}|{1}|{2}|{3}|{4}", 
+                        DateTime.Now, entryType, message, address, request);
+                    writer.WriteLine(logEntry);
+                }
+                finally
+                {
+                    writer.Close();
+                }
             }
         }
 
@@ -83,43 +91,46 @@ namespace TivoPublisherForWHS
                 XmlElement entries = xmldoc.CreateElement("Entries");
                 root.AppendChild(entries);
                 
-                if (File.Exists(_debugFile))
+                lock (logLock)
                 {
-                    XmlNode lastMessageNode = null;
-                    DateTime dt;
-
-                    // The reader is closed only when the loop finishes, so an exception mid-read
-                    // leaves the file open.
-                    StreamReader reader = File.OpenText(_debugFile);
-                    string line = null;
-                    while ((line = reader.ReadLine()) != null)
+                    if (File.Exists(_debugFile))
                     {
-                        string[] split = line.Split(new Char[] { '|' });
-                        // A line that does not start with a date continues the previous message,
-                        // because a message containing line breaks spans several lines.
-                        if (!DateTime.TryParse(split[0], out dt))
+                        XmlNode lastMessageNode = null;
+                        DateTime dt;
+
+                        // The reader is closed only when the loop finishes, so an exception mid-read
+                        // leaves the file open.
+                        StreamReader reader = File.OpenText(_debugFile);
+                        string line = null;
+                        while ((line = reader.ReadLine()) != null)
                         {
-                            //This must be a leftover from a multiline entry so just append it
-                            lastMessageNode.InnerText += split[0];
-                            continue;
+                            string[] split = line.Split(new Char[] { '|' });
+                            // A line that does not start with a date continues the previous message,
+                            // because a message containing line breaks spans several lines.
+                            if (!DateTime.TryParse(split[0], out dt))
+                            {
+                                //This must be a leftover from a multiline entry so just append it
+                                lastMessageNode.InnerText += split[0];
+                                continue;
+                            }
+
+                            XmlElement entry = xmldoc.CreateElement("Entry");
+                            entries.AppendChild(entry);
+
+                            // Entries with fewer fields get only the elements they have; a message
+                            // containing '|' is cut at the first pipe.
+                            entry.AppendChild(XmlTextNode(xmldoc, "DateTime", split[0]));
+                            if (split.Length >= 2)
+                                entry.AppendChild(XmlTextNode(xmldoc, "entryType", split[1]));
+                            if (split.Length >= 3)
+                                lastMessageNode = entry.AppendChild(XmlTextNode(xmldoc, "message", split[2]));
+                            if (split.Length >= 4)
+                                entry.AppendChild(XmlTextNode(xmldoc, "address", split[3]));
+                            if (split.Length >= 5)
+                                entry.AppendChild(XmlTextNode(xmldoc, "request", split[4]));
                         }
-
-                        XmlElement entry = xmldoc.CreateElement("Entry");
-                        entries.AppendChild(entry);
-
-                        // Entries with fewer fields get only the elements they have; a message
-                        // containing '|' is cut at the first pipe.
-                        entry.AppendChild(XmlTextNode(xmldoc, "DateTime", split[0]));
-                        if (split.Length >= 2)
-                            entry.AppendChild(XmlTextNode(xmldoc, "entryType", split[1]));
-                        if (split.Length >= 3)
-                            lastMessageNode = entry.AppendChild(XmlTextNode(xmldoc, "message", split[2]));
-                        if (split.Length >= 4)
-                            entry.AppendChild(XmlTextNode(xmldoc, "address", split[3]));
-                        if (split.Length >= 5)
-                            entry.AppendChild(XmlTextNode(xmldoc, "request", split[4]));
+                        reader.Close();
                     }
-                    reader.Close();
                 }
             }
             catch (System.Exception err)
@@ -148,8 +159,11 @@ namespace TivoPublisherForWHS
 
         public void ClearLog()
         {
-            if (File.Exists(_debugFile))
-                File.Delete(_debugFile);
+            lock (logLock)
+            {
+                if (File.Exists(_debugFile))
+                    File.Delete(_debugFile);
+            }
         }
     }
 }

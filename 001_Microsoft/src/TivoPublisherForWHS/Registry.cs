@@ -11,6 +11,13 @@ namespace TivoPublisherForWHS
     class Registry
     {
         /// <summary>
+        /// Serializes every open, read, write and close of the product key between threads:
+        /// Mono's registry drops a key's cached values when another thread closes the same key,
+        /// and a read then answers null.
+        /// </summary>
+        private static readonly object registryLock = new object();
+
+        /// <summary>
         /// GetRegistryValue
         /// </summary>
         public string GetRegistryValue(
@@ -19,33 +26,36 @@ namespace TivoPublisherForWHS
             string defaultValue
             )
         {
-            string RegistryKeyName = "TivoPublisherForWHS";
-
-            // Seeded with the default so both the missing-key and missing-name paths return the
-            // same fallback.
-            string value = defaultValue;
-
-            // The object that controls permissions for accessing the registry keys.
-            RegistryPermission localMachineRegistryPermission = new RegistryPermission(
-                RegistryPermissionAccess.Read,
-                "\\HKEY_LOCAL_MACHINE");
-            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
-
-            RegistryKey evvabex = localMachine.OpenSubKey(
-                "Software\\evvabex.net\\" + RegistryKeyName + "\\" + key);
-
-            // A missing key is not an error: the caller's default is returned unchanged.
-            if (evvabex != null)
+            lock (registryLock)
             {
-                // GetValue only returns defaultValue when the name is absent, so a present value
-                // is converted with ToString whatever its registry type.
-                value = evvabex.GetValue(name, defaultValue).ToString();
-                evvabex.Close();
+                string RegistryKeyName = "TivoPublisherForWHS";
+
+                // Seeded with the default so both the missing-key and missing-name paths return the
+                // same fallback.
+                string value = defaultValue;
+
+                // The object that controls permissions for accessing the registry keys.
+                RegistryPermission localMachineRegistryPermission = new RegistryPermission(
+                    RegistryPermissionAccess.Read,
+                    "\\HKEY_LOCAL_MACHINE");
+                RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
+
+                RegistryKey evvabex = localMachine.OpenSubKey(
+                    "Software\\evvabex.net\\" + RegistryKeyName + "\\" + key);
+
+                // A missing key is not an error: the caller's default is returned unchanged.
+                if (evvabex != null)
+                {
+                    // GetValue only returns defaultValue when the name is absent, so a present value
+                    // is converted with ToString whatever its registry type.
+                    value = evvabex.GetValue(name, defaultValue).ToString();
+                    evvabex.Close();
+                }
+
+                localMachine.Close();
+
+                return value;
             }
-
-            localMachine.Close();
-
-            return value;
         }
 
         /// <summary>
@@ -56,28 +66,31 @@ namespace TivoPublisherForWHS
             string defaultValue
             )
         {
-            string RegistryKeyName = "TivoPublisherForWHS";
-
-            string value = defaultValue;
-
-            // The object that controls permissions for accessing the registry keys.
-            RegistryPermission localMachineRegistryPermission = new RegistryPermission(
-                RegistryPermissionAccess.Read,
-                "\\HKEY_LOCAL_MACHINE");
-            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
-
-            // Without a subkey the value sits directly on the product key, separate from any
-            // subkey of the same name.
-            RegistryKey evvabex = localMachine.OpenSubKey("Software\\evvabex.net\\" + RegistryKeyName);
-            if (evvabex != null)
+            lock (registryLock)
             {
-                value = evvabex.GetValue(name, defaultValue).ToString();
-                evvabex.Close();
+                string RegistryKeyName = "TivoPublisherForWHS";
+
+                string value = defaultValue;
+
+                // The object that controls permissions for accessing the registry keys.
+                RegistryPermission localMachineRegistryPermission = new RegistryPermission(
+                    RegistryPermissionAccess.Read,
+                    "\\HKEY_LOCAL_MACHINE");
+                RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
+
+                // Without a subkey the value sits directly on the product key, separate from any
+                // subkey of the same name.
+                RegistryKey evvabex = localMachine.OpenSubKey("Software\\evvabex.net\\" + RegistryKeyName);
+                if (evvabex != null)
+                {
+                    value = evvabex.GetValue(name, defaultValue).ToString();
+                    evvabex.Close();
+                }
+
+                localMachine.Close();
+
+                return value;
             }
-
-            localMachine.Close();
-
-            return value;
         }
 
         /// <summary>
@@ -89,26 +102,29 @@ namespace TivoPublisherForWHS
             string value
             )
         {
-            string RegistryKeyName = "TivoPublisherForWHS";
+            lock (registryLock)
+            {
+                string RegistryKeyName = "TivoPublisherForWHS";
 
-            // The object that controls permissions for creating the registry key.
-            RegistryPermission localMachineRegistryPermission = new RegistryPermission(
-                RegistryPermissionAccess.Create,
-                "\\HKEY_LOCAL_MACHINE");
-            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
+                // The object that controls permissions for creating the registry key.
+                RegistryPermission localMachineRegistryPermission = new RegistryPermission(
+                    RegistryPermissionAccess.Create,
+                    "\\HKEY_LOCAL_MACHINE");
+                RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
 
-            // Opened writable because CreateSubKey below needs write access on its parent to add
-            // keys.
-            RegistryKey software = localMachine.OpenSubKey("Software", true);
-            // CreateSubKey opens the key if it exists and creates every missing level of the path
-            // otherwise, so first-time saves need no setup.
-            RegistryKey evvabex = software.CreateSubKey("evvabex.net\\" + RegistryKeyName + "\\" + key);
+                // Opened writable because CreateSubKey below needs write access on its parent to add
+                // keys.
+                RegistryKey software = localMachine.OpenSubKey("Software", true);
+                // CreateSubKey opens the key if it exists and creates every missing level of the path
+                // otherwise, so first-time saves need no setup.
+                RegistryKey evvabex = software.CreateSubKey("evvabex.net\\" + RegistryKeyName + "\\" + key);
 
-            // Always stored as a string value; readers get it back through ToString.
-            evvabex.SetValue(name, value);
-            evvabex.Close();
-            software.Close();
-            localMachine.Close();
+                // Always stored as a string value; readers get it back through ToString.
+                evvabex.SetValue(name, value);
+                evvabex.Close();
+                software.Close();
+                localMachine.Close();
+            }
         }
 
         /// <summary>
@@ -119,21 +135,24 @@ namespace TivoPublisherForWHS
             string value
             )
         {
-            string RegistryKeyName = "TivoPublisherForWHS";
+            lock (registryLock)
+            {
+                string RegistryKeyName = "TivoPublisherForWHS";
 
-            // The object that controls permissions for creating the registry key.
-            RegistryPermission localMachineRegistryPermission = new RegistryPermission(
-                RegistryPermissionAccess.Create,
-                "\\HKEY_LOCAL_MACHINE");
-            RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
+                // The object that controls permissions for creating the registry key.
+                RegistryPermission localMachineRegistryPermission = new RegistryPermission(
+                    RegistryPermissionAccess.Create,
+                    "\\HKEY_LOCAL_MACHINE");
+                RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
 
-            RegistryKey software = localMachine.OpenSubKey("Software", true);
-            RegistryKey evvabex = software.CreateSubKey("evvabex.net\\" + RegistryKeyName);
+                RegistryKey software = localMachine.OpenSubKey("Software", true);
+                RegistryKey evvabex = software.CreateSubKey("evvabex.net\\" + RegistryKeyName);
 
-            evvabex.SetValue(name, value);
-            evvabex.Close();
-            software.Close();
-            localMachine.Close();
+                evvabex.SetValue(name, value);
+                evvabex.Close();
+                software.Close();
+                localMachine.Close();
+            }
         }
     }
 }
