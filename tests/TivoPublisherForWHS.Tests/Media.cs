@@ -39,6 +39,8 @@ namespace TivoPublisherForWHS.Tests
             File.Copy(Path.Combine(videos, "clip480.mpg"), Path.Combine(videos, "Show", "episode.mpg"));
             File.Copy(Path.Combine(videos, "clip480.mpg"), Path.Combine(videos, "Meta", "told.mpg"));
             File.Copy(Path.Combine(videos, "clip480.mpg"), Path.Combine(videos, "Meta", "written.mpg"));
+            Directory.CreateDirectory(Path.Combine(videos, "Edit"));
+            File.Copy(Path.Combine(videos, "clip480.mpg"), Path.Combine(videos, "Edit", "edit.mpg"));
             File.SetLastWriteTime(Path.Combine(videos, "Meta", "told.mpg"), DateTime.Now.AddDays(-2));
             File.WriteAllBytes(Path.Combine(videos, "recording.tivo"), Encoding.ASCII.GetBytes("TiVo recording bytes"));
         }

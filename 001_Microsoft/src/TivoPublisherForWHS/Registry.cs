@@ -13,9 +13,10 @@ namespace TivoPublisherForWHS
         /// <summary>
         /// Serializes every open, read, write and close of the product key between threads:
         /// Mono's registry drops a key's cached values when another thread closes the same key,
-        /// and a read then answers null.
+        /// and a read then answers null. The lock is the registry's own type, so the copies of
+        /// this class that the service and the add-in compile in share it within one process.
         /// </summary>
-        private static readonly object registryLock = new object();
+        private static readonly object registryLock = typeof(Microsoft.Win32.Registry);
 
         /// <summary>
         /// GetRegistryValue

@@ -680,7 +680,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
         #endregion
 
         #region Misc Methods
-        private Int32 GetPort()
+        internal static Int32 GetPort()
         {
             TivoPublisherForWHS.Registry Registry = new TivoPublisherForWHS.Registry();
             // Default port when no "port" value is stored. A stored value that is not a number
@@ -875,7 +875,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
             }
         }
 
-        private string GetServerIPAddress()
+        internal static string GetServerIPAddress()
         {
             string ipaddress = string.Empty;
 
