@@ -97,6 +97,7 @@ namespace HomeServerConsoleStandIn
             page.SetBounds(10, 10, ConsoleWindow.TabWidth - 200, ConsoleWindow.TabHeight);
             if (tab.TabControl != null)
             {
+                tab.TabControl.Dock = DockStyle.Fill;
                 page.Controls.Add(tab.TabControl);
             }
             Controls.Add(page);

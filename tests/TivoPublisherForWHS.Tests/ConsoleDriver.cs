@@ -129,6 +129,34 @@ namespace TivoPublisherForWHS.Tests
             return null;
         }
 
+        /// <summary>
+        /// The first control of that type under root whose text matches.
+        /// </summary>
+        public T FindByText<T>(Control root, Func<string, bool> match) where T : Control
+        {
+            return Ui(() => (T)FindText<T>(root, match));
+        }
+
+        private static Control FindText<T>(Control root, Func<string, bool> match) where T : Control
+        {
+            foreach (Control child in root.Controls)
+            {
+                if (child is T && match(child.Text)) { return child; }
+                Control found = FindText<T>(child, match);
+                if (found != null) { return found; }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Opens the console's settings window through the tab's Settings button.
+        /// </summary>
+        public Form OpenSettings()
+        {
+            Click("Settings");
+            return WaitForForm("Settings");
+        }
+
         public T Field<T>(Form form, string name) where T : Control
         {
             return Ui(() => (T)Find<T>(form, name));

@@ -110,6 +110,41 @@ namespace TivoPublisherForWHS.Tests
             return stopped;
         }
 
+        /// <summary>
+        /// Registers the service where the service control manager keeps it, under the name the
+        /// settings page and the tab's first run look for.
+        /// </summary>
+        public static void RegisterService()
+        {
+            lock (typeof(Microsoft.Win32.Registry))
+            {
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\TivoPublisherForWHS"))
+                {
+                    key.SetValue("DisplayName", "TiVo Publisher for WHS");
+                    key.SetValue("ImagePath", typeof(TivoPublisher).Assembly.Location);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stops the service that the service control stand-in started, and sets the shared
+        /// service's port back.
+        /// </summary>
+        public static void StopRegisteredService()
+        {
+            string lockFile = Path.Combine(Path.GetTempPath(), "tivopublisherforwhs.lock");
+            if (File.Exists(lockFile))
+            {
+                int pid = int.Parse(File.ReadAllText(lockFile).Trim());
+                if (Directory.Exists("/proc/" + pid))
+                {
+                    Process.Start("kill", "-TERM " + pid).WaitForExit();
+                    for (int i = 0; i < 80 && Directory.Exists("/proc/" + pid); i++) { Thread.Sleep(250); }
+                }
+            }
+            SetSetting("port", Port.ToString());
+        }
+
         public string MusicRoot { get { return Path.Combine(Home, "Music"); } }
         public string PhotosRoot { get { return Path.Combine(Home, "Pictures"); } }
         public string VideosRoot { get { return Path.Combine(Home, "Videos"); } }
