@@ -34,6 +34,19 @@ namespace TivoPublisherForWHS.Tests
             }
         }
 
+        /// <summary>
+        /// A recorder's beacon, as a Series3 sends it, from another loopback address.
+        /// </summary>
+        internal static void Beacon(string address, string machine)
+        {
+            byte[] beacon = Encoding.ASCII.GetBytes("TiVoConnect=1\nMachine=" + machine + "\nIdentity=tsn:" + machine + "\nMethod=broadcast\nPlatform=tcd/Series3\nServices=TiVoMediaServer:80/http\nswVersion=9.4\n");
+            using (UdpClient recorder = new UdpClient(new IPEndPoint(IPAddress.Parse(address), 0)))
+            {
+                recorder.Send(beacon, beacon.Length, new IPEndPoint(IPAddress.Loopback, 2190));
+            }
+            System.Threading.Thread.Sleep(500);
+        }
+
         private static XmlNode Client(string address)
         {
             return ServiceFixture.GetXml("/TiVoConnect?Command=whsGetClients").SelectSingleNode("/Log/Clients/Client[address='" + address + "']");
@@ -42,11 +55,7 @@ namespace TivoPublisherForWHS.Tests
         [Fact]
         public void ABeaconFromARecorderListsItAsAClient()
         {
-            byte[] beacon = Encoding.ASCII.GetBytes("TiVoConnect=1\nMachine=Den\nIdentity=tsn:6520001802DA5B1\nMethod=broadcast\nPlatform=tcd/Series3\nServices=TiVoMediaServer:80/http\nswVersion=9.4\n");
-            using (UdpClient recorder = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
-            {
-                recorder.Send(beacon, beacon.Length, new IPEndPoint(IPAddress.Loopback, 2190));
-            }
+            Beacon("127.0.0.2", "Den");
             XmlNode client = null;
             for (int i = 0; i < 20 && client == null; i++)
             {

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -17,16 +14,6 @@ namespace TivoPublisherForWHS.Tests
         public ConsoleTests(ServiceFixture fixture)
         {
             ServiceFixture.SetSetting("FirstRun", "false");
-        }
-
-        internal static void Beacon(string address, string machine)
-        {
-            byte[] beacon = Encoding.ASCII.GetBytes("TiVoConnect=1\nMachine=" + machine + "\nIdentity=tsn:" + machine + "\nMethod=broadcast\nPlatform=tcd/Series3\nServices=TiVoMediaServer:80/http\nswVersion=9.4\n");
-            using (UdpClient recorder = new UdpClient(new IPEndPoint(IPAddress.Parse(address), 0)))
-            {
-                recorder.Send(beacon, beacon.Length, new IPEndPoint(IPAddress.Loopback, 2190));
-            }
-            System.Threading.Thread.Sleep(500);
         }
 
         private static ListViewItem Row(ConsoleDriver console, string address)
@@ -44,8 +31,8 @@ namespace TivoPublisherForWHS.Tests
         [Fact]
         public void TheClientsViewListsRecordersWithTheirIconAndSortsByAColumn()
         {
-            Beacon("127.0.0.6", "Kitchen");
-            Beacon("127.0.0.7", "Attic");
+            ClientsTests.Beacon("127.0.0.6", "Kitchen");
+            ClientsTests.Beacon("127.0.0.7", "Attic");
             using (ConsoleDriver console = new ConsoleDriver())
             {
                 ListViewItem kitchen = Row(console, "127.0.0.6");
@@ -63,7 +50,7 @@ namespace TivoPublisherForWHS.Tests
         [Fact]
         public void ClientPropertiesSavesARecordersWidescreenAndAudioCodec()
         {
-            Beacon("127.0.0.8", "Study");
+            ClientsTests.Beacon("127.0.0.8", "Study");
             ClientsTests.RequestFrom("127.0.0.8", "/TiVoConnect?Command=QueryServer", "TSN-0008");
             using (ConsoleDriver console = new ConsoleDriver())
             {
