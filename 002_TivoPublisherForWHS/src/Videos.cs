@@ -546,7 +546,7 @@ namespace TivoPublisherForWHS
 
                             if (XMLfile.Length > 0)
                             {
-                                SaveCustomMetadataFile(XMLfile);
+                                SaveCustomMetadataFile(filename);
                             }
                         }
                     }
@@ -816,7 +816,7 @@ namespace TivoPublisherForWHS
 
             if (XMLfile.Length > 0)
             {
-                SaveCustomMetadataFile(XMLfile);
+                SaveCustomMetadataFile(FileName);
             }
         }
 
@@ -1253,7 +1253,7 @@ namespace TivoPublisherForWHS
 
             if (XMLfile.Length > 0)
             {
-                SaveCustomMetadataFile(XMLfile);
+                SaveCustomMetadataFile(info.filename);
             }
         }
 

@@ -65,5 +65,25 @@ namespace TivoPublisherForWHS.Tests
             Assert.Contains("<element>Actor|Anna</element>", tvBus);
             Assert.Contains("<tvRating value=\"4\">", tvBus);
         }
+
+        [Fact]
+        public void UpdatingAnOlderSidecarKeepsTheVideosOwnFolderInTheFlattenedTitle()
+        {
+            File.WriteAllText(Path.Combine(metadataFolder, "told.xml"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><Video><Metadata><title>Told Title</title></Metadata><File><version>0.10</version></File></Video>");
+            ServiceFixture.SetSetting("FlattenVideoContainer", "true");
+            ServiceFixture.SetSetting("FlattenVideoFolderNames", "true");
+            try
+            {
+                string titles = ServiceFixture.Join(ServiceFixture.Titles("/videos"));
+                Assert.Contains("|Meta\\Told Title|", "|" + titles + "|");
+                Assert.DoesNotContain("metadata\\", titles);
+            }
+            finally
+            {
+                ServiceFixture.SetSetting("FlattenVideoContainer", "false");
+                ServiceFixture.SetSetting("FlattenVideoFolderNames", "false");
+            }
+        }
     }
 }
