@@ -4,6 +4,7 @@
 // HKCR\MIME\Database\Content Type\type "Extension" = its first extension.
 using System;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace FileTypesStandIn
@@ -26,16 +27,27 @@ namespace FileTypesStandIn
                     using (RegistryKey type = contentTypes.CreateSubKey(fields[0]))
                     {
                         type.SetValue("Extension", "." + fields[1]);
+                        type.Flush();
                     }
                     for (int i = 1; i < fields.Length; i++)
                     {
                         using (RegistryKey extension = Registry.ClassesRoot.CreateSubKey("." + fields[i]))
                         {
                             extension.SetValue("Content Type", fields[0]);
+                            extension.Flush();
                         }
                         count++;
                     }
                 }
+            }
+            // Mono's registry also starts a timer for each changed key, to save it 3 s later, and it
+            // aborts its timer thread at exit: with thousands of those timers still waiting, that
+            // abort can fail the process. The keys are saved above, so wait until one more timer
+            // started now has fired, which it does after all of theirs.
+            using (ManualResetEvent timersFired = new ManualResetEvent(false))
+            {
+                new Timer(delegate { timersFired.Set(); }, null, 3000, Timeout.Infinite);
+                timersFired.WaitOne();
             }
             Console.WriteLine("Registered {0} file extensions from {1}.", count, mimeTypes);
             return 0;
