@@ -14,21 +14,41 @@ namespace TivoPublisherForWHS.Tests
     /// </summary>
     public sealed class ConsoleDriver : IDisposable
     {
-        private readonly Thread ui;
+        private static readonly Control ui = StartUiThread();
         private ConsoleWindow window;
+
+        /// <summary>
+        /// One UI thread serves every console of the run. Mono's message loop on a later thread
+        /// does not always end when its window closes, and two UI threads at once can crash
+        /// Mono's drawing, so the consoles do not each get a thread of their own.
+        /// </summary>
+        private static Control StartUiThread()
+        {
+            Control invoker = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread thread = new Thread(delegate ()
+            {
+                invoker = new Control();
+                invoker.CreateControl();
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.WaitOne();
+            return invoker;
+        }
 
         public ConsoleDriver()
         {
             ManualResetEvent shown = new ManualResetEvent(false);
-            ui = new Thread(delegate ()
+            ui.Invoke((Action)delegate ()
             {
                 window = new ConsoleWindow();
                 window.Shown += delegate { shown.Set(); };
-                Application.Run(window);
+                window.Show();
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
             if (!shown.WaitOne(30000)) { throw new TimeoutException("the console did not open"); }
             // The tab's refresh timer ticks at once and fills the list from a pool thread; Mono's
             // ListView breaks when that fill meets the test's first click, so let it finish.
@@ -204,8 +224,7 @@ namespace TivoPublisherForWHS.Tests
                     if (open != window) { ((Form)open).Close(); }
                 }
             });
-            Post(() => window.Close());
-            ui.Join(10000);
+            Ui(() => window.Close());
         }
     }
 }
