@@ -9,8 +9,8 @@ namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
     /// Runs the console stand-in's window, which creates the add-in's tab as the console does, on
-    /// a UI thread of its own, and lets a test act on it as a user would: click a button, find the
-    /// dialog that opens, read and fill its fields.
+    /// the UI thread that all consoles share, and lets a test act on it as a user would: click a
+    /// button, find the dialog that opens, read and fill its fields.
     /// </summary>
     public sealed class ConsoleDriver : IDisposable
     {
@@ -223,8 +223,8 @@ namespace TivoPublisherForWHS.Tests
                 {
                     if (open != window) { ((Form)open).Close(); }
                 }
+                window.Close();
             });
-            Ui(() => window.Close());
         }
     }
 }
