@@ -223,8 +223,8 @@ namespace TivoPublisherForWHS
                 ffmpegInput.Start();
 
                 string inputMetaData = ffmpegInput.StandardError.ReadToEnd();
-
-
+                ffmpegInput.WaitForExit();
+                ffmpegInput.Dispose();
 
                 // Returns before parsing, so Duration, EstimatedSize and AspectRatio keep whatever
                 // values they held before.
@@ -350,6 +350,8 @@ namespace TivoPublisherForWHS
                 ffmpegInput.Start();
 
                 string inputMetaData = ffmpegInput.StandardError.ReadToEnd();
+                ffmpegInput.WaitForExit();
+                ffmpegInput.Dispose();
                 if (inputMetaData.ToLower().Contains(": unknown format"))
                 {
                     this.isVideo = false;
@@ -625,9 +627,9 @@ namespace TivoPublisherForWHS
                 long totalbytes = 0;
                 int bufferSize = 4096;
                 byte[] buffer = new byte[bufferSize];
-                // The loop stops when the process exits, when the client write fails, or when a
-                // read returns no data.
-                while (!ffmpegTranscode.HasExited && killProcess == false &&
+                // The loop stops when the client write fails, or when a read returns no data, so
+                // output still in the pipe when the process exits is sent too.
+                while (killProcess == false &&
                     (bytesRead = ffmpegTranscode.StandardOutput.BaseStream.Read(buffer, 0, bufferSize)) > 0)
                 {
                     try
@@ -646,7 +648,7 @@ namespace TivoPublisherForWHS
 
                 // ffmpeg is still running if the client went away, so it is ended here instead of
                 // transcoding for nobody.
-                if (killProcess || !ffmpegTranscode.HasExited)
+                if (killProcess)
                 {
                     //The Tivo stopped receiving data .. kill the process
                     ffmpegTranscode.Kill();
@@ -697,7 +699,7 @@ namespace TivoPublisherForWHS
                 long totalbytes = 0;
                 int bufferSize = 4096;
                 byte[] buffer = new byte[bufferSize];
-                while (!ffmpegTranscode.HasExited && killProcess == false &&
+                while (killProcess == false &&
                     (bytesRead = ffmpegTranscode.StandardOutput.BaseStream.Read(buffer, 0, bufferSize)) > 0
                     )
                 {
@@ -715,7 +717,7 @@ namespace TivoPublisherForWHS
                 }
 
 
-                if (killProcess || !ffmpegTranscode.HasExited)
+                if (killProcess)
                 {
                     //The Tivo stopped receiving data .. kill the process
                     ffmpegTranscode.Kill();
@@ -910,6 +912,8 @@ namespace TivoPublisherForWHS
                 // Reads stderr for the version text; if ffmpeg writes it to stdout, the result is
                 // an empty line.
                 string inputMetaData = ffmpegInput.StandardError.ReadToEnd();
+                ffmpegInput.WaitForExit();
+                ffmpegInput.Dispose();
                 //First Line should look similar to this:
                 //  ffmpeg version N-13098-g9dc8009, Copyright (c) 2000-2008 ...
 
@@ -1154,6 +1158,8 @@ namespace TivoPublisherForWHS
                 ffmpegInput.Start();
 
                 outputMetaData = ffmpegInput.StandardError.ReadToEnd();
+                ffmpegInput.WaitForExit();
+                ffmpegInput.Dispose();
                 // Removes the message ffmpeg prints when no output file is given, leaving only the
                 // input details.
                 outputMetaData = outputMetaData.Replace("Must supply at least one output file", "");

@@ -203,10 +203,9 @@ namespace TivoPublisherForWHS
                     if (node.Attributes["src"] != null)
                     {
                         mediaFile = node.Attributes["src"].Value;
-                        // Only paths starting with "." are taken as relative to the playlist's
-                        // folder. Any other path is used as written, which means relative to the
-                        // process's current directory.
-                        if (mediaFile.StartsWith("."))
+                        // A path that is not rooted is taken as relative to the playlist's folder;
+                        // a rooted one is used as written.
+                        if (!Path.IsPathRooted(mediaFile))
                             filepath = Path.Combine(playlistDir, mediaFile);
                         else
                             filepath = mediaFile;
@@ -249,8 +248,9 @@ namespace TivoPublisherForWHS
                     inputLine = inputLine.Trim();
                     if (inputLine.Length > 0 && inputLine.StartsWith("#") == false)
                     {
-                        // must be a file or directory name
-                        if (inputLine.StartsWith("."))
+                        // must be a file or directory name, relative to the playlist's folder
+                        // unless it is rooted
+                        if (!Path.IsPathRooted(inputLine))
                             filepath = Path.Combine(playlistDir, inputLine);
                         else
                             filepath = inputLine;

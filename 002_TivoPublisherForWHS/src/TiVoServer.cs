@@ -249,7 +249,7 @@ namespace TivoPublisherForWHS
                 // Playlist rows keep the order of the playlist, and flattened video rows keep the
                 // order in which they were built, so only other listings are re-sorted. Sorting
                 // overwrites SortIndex, which the paging filters below depend on.
-                if (!hasPlaylistFilter && !FlattenVideoContainer)
+                if (!hasPlaylistFilter && !(FlattenVideoContainer && container == "/videos"))
                 {
                     SortItemDataset(ref itemds, sort, randomSeed);
                 }
@@ -335,7 +335,7 @@ namespace TivoPublisherForWHS
                     // quote is doubled. A name like "Bob's.mp3" would otherwise end the literal
                     // early.
                     string filter = "(FilePath='" + itemFilename.Replace("'", "''") + "')";
-                    if (FlattenVideoContainer) {
+                    if (FlattenVideoContainer && container == "/videos") {
                         // In a flattened video listing a folder row can share a FilePath with the
                         // anchor file. Only the file row may serve as the anchor.
                         filter += " and (isFolder=false)";
@@ -357,13 +357,13 @@ namespace TivoPublisherForWHS
                             // From here on RecordCount holds the requested page size. It is
                             // replaced by the real number of rows selected once the Select runs.
                             RecordCount = Math.Abs(maxCount);
-                            // A negative maxCount pages backwards from the anchor, and
-                            // anchorOffset is counted again here. For example, anchorIndex 10,
-                            // offset 0 and maxCount -8 give endIndex 1, so rows with SortIndex 1
-                            // to 9 are selected. The start is clamped to 0 so the range never
-                            // reaches below the first row.
-                            endIndex = (anchorIndex + anchorOffset) - RecordCount - 1;
-                            if (endIndex < 0) { endIndex = 0; }
+                            // A negative maxCount pages backwards from the anchor, whose index
+                            // already holds anchorOffset. For example, anchorIndex 10, offset 0
+                            // and maxCount -8 give endIndex 2, so rows with SortIndex 2 to 9 are
+                            // selected. The start is clamped to the first row, SortIndex 1, so
+                            // ItemStart is never below 0.
+                            endIndex = anchorIndex - RecordCount;
+                            if (endIndex < 1) { endIndex = 1; }
                             selctValue = "(SortIndex >= " + endIndex.ToString() + ")";
                             selctValue += " AND (SortIndex < " + anchorIndex.ToString() + ")";
                             startIndex = endIndex - 1;
@@ -949,9 +949,8 @@ namespace TivoPublisherForWHS
                     }
                     else
                     {
-                        // Both branches write "true" for isEpisode. Movies instead get a run time,
-                        // year and MPAA rating.
-                        recordProgram.AppendChild(XmlTextNode(xmlDoc, "isEpisode", "true"));
+                        // Movies are no episode, and get a run time, year and MPAA rating instead.
+                        recordProgram.AppendChild(XmlTextNode(xmlDoc, "isEpisode", "false"));
                         recordProgram.AppendChild(XmlTextNode(xmlDoc, "movieRunTime", GetTiVoTimeFormatFromTimespan(recordedDuration)));
                         recordProgram.AppendChild(XmlTextNode(xmlDoc, "movieYear", videoData.AirDate.Year.ToString()));
                         recordProgram.AppendChild(XmlTextNode(xmlDoc, "mpaaRating", videoData.MovieRatingDescription, ((int)videoData.MovieRating).ToString()));
@@ -1207,6 +1206,7 @@ namespace TivoPublisherForWHS
                     if (extKey != null)
                     {
                         mimeType = extKey.GetValue("Content Type", "").ToString();
+                        extKey.Close();
                     }
                 }
                 return mimeType;
@@ -1405,13 +1405,20 @@ namespace TivoPublisherForWHS
                                 // adjust item count for supported file types
                                 FileInfo[] files = GetFileInfoBySupportedExtensions(subdi, SearchOption.TopDirectoryOnly, SupportedExtensions);
                                 // The count covers all subfolders, including hidden ones, plus the
-                                // files that match the extension list directly in the folder.
-                                itemDataTableRow.ItemCount = subdi.GetDirectories().Length + files.Length;
-
-                                // pretty hacked up to compensate for *, however don't want to add overhead for *
-                                if (SupportedExtensions == "*")
+                                // files that match the extension list directly in the folder. A
+                                // folder that cannot be read is listed with no count.
+                                try
                                 {
-                                    itemDataTableRow.ItemCount = itemDataTableRow.ItemCount - GetHiddenFileCount(subdi, SearchOption.TopDirectoryOnly);
+                                    itemDataTableRow.ItemCount = subdi.GetDirectories().Length + files.Length;
+
+                                    // pretty hacked up to compensate for *, however don't want to add overhead for *
+                                    if (SupportedExtensions == "*")
+                                    {
+                                        itemDataTableRow.ItemCount = itemDataTableRow.ItemCount - GetHiddenFileCount(subdi, SearchOption.TopDirectoryOnly);
+                                    }
+                                }
+                                catch (UnauthorizedAccessException)
+                                {
                                 }
 
                                 itemDataTableRow.Container = tmpContainerName;
@@ -1678,8 +1685,8 @@ namespace TivoPublisherForWHS
             {
                 // Everything up to and including the last ".lnk" is the shortcut, and the rest is
                 // appended to its target. For example, "X\a.lnk\b.mp3" becomes the target folder
-                // plus "\b.mp3". The search is case-sensitive, unlike the check that calls it.
-                int pos = path.LastIndexOf(".lnk") + 4;
+                // plus "\b.mp3". The search ignores case, as the check that calls it does.
+                int pos = path.ToLower().LastIndexOf(".lnk") + 4;
                 string targetPath = path.Substring(0, pos);
                 string targetFile = path.Substring(pos);
                 returnPath = GetRealPathFromShortcut(targetPath) + targetFile;
@@ -1775,7 +1782,8 @@ namespace TivoPublisherForWHS
         }
         private string GetTiVoDateFormat(DateTime datetime)
         {
-            String tivoTimeFormat = datetime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            // The "Z" marks UTC, so the server's local time is converted first.
+            String tivoTimeFormat = datetime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
             return tivoTimeFormat;
         }
 
@@ -1876,6 +1884,8 @@ namespace TivoPublisherForWHS
             // follow it.
             tmp = tmp.Replace("%", "%25");
             tmp = HttpUtility.UrlPathEncode(tmp);
+            // A plus sign would come back as a space from UrlDecode, so it is escaped too.
+            tmp = tmp.Replace("+", "%2B");
 
             // ampersands may be valid filename chars, swap for a supported pipe char
             tmp = tmp.Replace("&", "|");
@@ -1922,8 +1932,8 @@ namespace TivoPublisherForWHS
             }
             catch
             {
-                // On any I/O failure this returns null rather than an empty array.
-                return null;
+                // On any I/O failure, such as a folder that cannot be read, no file is listed.
+                return new FileInfo[0];
             }
         }
 

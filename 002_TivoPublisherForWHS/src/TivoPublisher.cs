@@ -8,6 +8,7 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.Security.Principal;
@@ -118,6 +119,11 @@ namespace TivoPublisherForWHS
         blocker.CloseNow = true;
       }
       System.Threading.Thread.Sleep(1500);
+      // no more beacons once stopped; the next start makes a new timer
+      if (beaconTimer != null)
+      {
+        beaconTimer.Dispose();
+      }
       // turn off filesystem notification
       musicWatcher.EnableRaisingEvents = false;
       videosWatcher.EnableRaisingEvents = false;
@@ -180,18 +186,20 @@ namespace TivoPublisherForWHS
 
         byte[] byteData = Encoding.ASCII.GetBytes(sb.ToString());
 
-        // create a UDP connection to send the beacon
-        udp = new UdpClient();
-        // bind the UdpClient to socket and IP address/port of phycical network card
-        Socket s = udp.Client;
-        s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-        s.Bind(new IPEndPoint(IPAddress.Parse(this.GetServerIPAddress()), 0));
+        // create a UDP connection to send the beacon, one of this call's own so the timer and a
+        // configuration reload never share it, closed also when binding or sending fails
+        using (UdpClient udp = new UdpClient())
+        {
+          // bind the UdpClient to socket and IP address/port of phycical network card
+          Socket s = udp.Client;
+          s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+          s.Bind(new IPEndPoint(IPAddress.Parse(this.GetServerIPAddress()), 0));
 
-        // send the datagram to the configured destination, the broadcast address by default
-        Registry reg = new Registry();
-        IPAddress beaconAddress = IPAddress.Parse(reg.GetRegistryValue("beaconAddress", IPAddress.Broadcast.ToString()));
-        udp.Send(byteData, byteData.Length, new IPEndPoint(beaconAddress, TIVO_BEACON_SOCKET));
-                udp.Close();
+          // send the datagram to the configured destination, the broadcast address by default
+          Registry reg = new Registry();
+          IPAddress beaconAddress = IPAddress.Parse(reg.GetRegistryValue("beaconAddress", IPAddress.Broadcast.ToString()));
+          udp.Send(byteData, byteData.Length, new IPEndPoint(beaconAddress, TIVO_BEACON_SOCKET));
+        }
       }
       catch (SocketException exp)
       {
@@ -324,7 +332,7 @@ namespace TivoPublisherForWHS
                                 hashtable["anchoritem"] = hashtable["anchoritem"] + "&" + arrValues[0].ToString() + "=" + strValues; //anchoritem is an external querycontainer, so need to pass on the container query too
                             }
             }
-            else
+            else if (!hashtable.ContainsKey(arrValues[0].ToLower()))
             {
               hashtable.Add(arrValues[0].ToLower(),string.Empty);
             }
@@ -346,6 +354,10 @@ namespace TivoPublisherForWHS
                 OutputText(context, "OK", "text", HttpStatusCode.OK);
                 break;
               case "whsqueryconfiguration":
+                // answer first, on a connection that is not kept: re-reading the configuration
+                // restarts the listener, which ends this request and its connection
+                context.Response.Headers.Add("Connection", "close");
+                OutputText(context, "OK", "text/plain", HttpStatusCode.OK);
                 // re-read the server configuration
                 ReadConfiguration();
                 break;
@@ -490,6 +502,11 @@ else
                 {
                   StreamFileToBrowser(context, filename, hashtable);
                 }
+                else
+                {
+                  eventwriter.Write("File does not exist: " + filename, EventLogEntryType.Warning, false, request.RemoteEndPoint.ToString(), filename);
+                  OutputUnknownQuery(context);
+                }
               }
             }
             else
@@ -525,6 +542,7 @@ else
       }
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void RefreshClientSettings()
     {
       try
@@ -825,6 +843,7 @@ else
     public void StreamFileToBrowser(HttpListenerContext context, string filename, Hashtable hashtable)
     {
 
+      Stream file = null;
       try
       {
         if (eventwriter.isDebugMode)
@@ -833,7 +852,6 @@ else
         }
 
         FileInfo fileinfo = new FileInfo(filename);
-        Stream file = null;
         bool cancel = false;
         // Ignore the specified size and shape (but maintain its specified aspect ratio) if the PixelShape is square.
         string pixelShape = string.Empty;
@@ -966,7 +984,8 @@ else
             m.getAudioMetadata(filename);
             Int64 duration1 = m.Duration;
 
-            int startByte = Convert.ToInt32((Convert.ToSingle(seek / 1000) / duration1) * size);
+            // a song of unknown length is sent from its start
+            int startByte = (duration1 > 0) ? Convert.ToInt32((Convert.ToSingle(seek / 1000) / duration1) * size) : 0;
 
             byte[] dummy = new byte[startByte];
             read = file.Read(dummy, 0, startByte);
@@ -1017,6 +1036,14 @@ else
       {
         eventwriter.Write(exp.ToString(), EventLogEntryType.Error);
       }
+      finally
+      {
+        // closed also when the seek or the metadata read fails after the file is opened
+        if (file != null)
+        {
+          file.Close();
+        }
+      }
     }
 
     private string GetMimeTypeFromExtension(string fileExtension)
@@ -1049,6 +1076,7 @@ else
             {
               result = contentType.ToString();
             }
+            keyFileType.Close();
           }
         }
 
@@ -1171,6 +1199,7 @@ else
     }
 
     #region "Client Hashtable Functions"
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private XmlDocument GetClients(string clientAddress)
     {
       XmlDocument xml = new XmlDocument();
@@ -1246,6 +1275,7 @@ else
       return xml;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void UpdateClientHashtable(string address, DateTime date, string request, string tsn)
     {
       if (!request.Contains("Command=QueryFormats"))
@@ -1278,6 +1308,7 @@ else
       }
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void UpdateClientHashtable(string address, string data)
     {
       // create a new client object, cache, and save
@@ -1409,7 +1440,7 @@ else
       string ipAddress = reg.GetRegistryValue("ipAddress", "");
       if (ipAddress.Length == 0)
       {
-        returnVal = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString();
+        returnVal = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, IsIPv4).ToString();
       }
       else
       {
@@ -1423,10 +1454,19 @@ else
         }
         if (returnVal.Length == 0)
         {
-          returnVal = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString();
+          returnVal = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, IsIPv4).ToString();
         }
       }
       return returnVal;
+    }
+
+    /// <summary>
+    /// Recorders reach the server over IPv4, and the beacon's socket is IPv4, so the default
+    /// address is the host's first IPv4 one.
+    /// </summary>
+    private static bool IsIPv4(IPAddress address)
+    {
+      return address.AddressFamily == AddressFamily.InterNetwork;
     }
     #endregion
 
@@ -1437,11 +1477,15 @@ else
       TiVoServer srv = new TiVoServer();
       try
       {
+                // a configuration reload sets new watchers, so the old ones stop here
+                musicWatcher.Dispose();
+                photosWatcher.Dispose();
+                videosWatcher.Dispose();
                 musicWatcher = new FileSystemWatcher();
                 musicWatcher.Path = srv.GetRootPathFromContainer("music");
                 musicWatcher.Filter = "";
                 musicWatcher.EnableRaisingEvents = true;
-                musicWatcher.IncludeSubdirectories = false;
+                musicWatcher.IncludeSubdirectories = true;
                 musicWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite;
                 musicWatcher.Changed += new FileSystemEventHandler(FileChanged);
                 musicWatcher.Deleted += new FileSystemEventHandler(FileChanged);
@@ -1452,7 +1496,7 @@ else
                 photosWatcher.Path = srv.GetRootPathFromContainer("photos");
                 photosWatcher.Filter = "";
                 photosWatcher.EnableRaisingEvents = true;
-                photosWatcher.IncludeSubdirectories = false;
+                photosWatcher.IncludeSubdirectories = true;
                 photosWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite;
                 photosWatcher.Changed += new FileSystemEventHandler(FileChanged);
                 photosWatcher.Deleted += new FileSystemEventHandler(FileChanged);
@@ -1463,7 +1507,7 @@ else
                 videosWatcher.Path = srv.GetRootPathFromContainer("videos");
                 videosWatcher.Filter = "";
                 videosWatcher.EnableRaisingEvents = true;
-                videosWatcher.IncludeSubdirectories = false;
+                videosWatcher.IncludeSubdirectories = true;
                 videosWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Attributes | NotifyFilters.Size | NotifyFilters.LastWrite;
                 videosWatcher.Changed += new FileSystemEventHandler(FileChanged);
                 videosWatcher.Deleted += new FileSystemEventHandler(FileChanged);

@@ -658,11 +658,10 @@ namespace TivoPublisherForWHS
                         // Cache metadata to custom XML file
                         if (_cache == true && isValidVideo == true)
                         {
-                            // Only the path is passed. The pool thread saves from this same
-                            // instance, so it writes whatever field values the object holds when
-                            // the work item runs.
+                            // The pool thread saves from a copy of this instance taken now, so
+                            // the caller may go on using and changing this one meanwhile.
                             VideoCacheTaskInfo info = new VideoCacheTaskInfo(filename);
-                            ThreadPool.QueueUserWorkItem(new WaitCallback(AsyncSaveMetadataFile), info);
+                            ThreadPool.QueueUserWorkItem(new WaitCallback(((Videos)this.MemberwiseClone()).AsyncSaveMetadataFile), info);
                         }
                     }   // custom metadata exists
 
@@ -1243,17 +1242,24 @@ namespace TivoPublisherForWHS
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. Exceptions here are not caught by getVideoMetadata's
-        /// handler.
+        /// Runs on a thread-pool thread, where getVideoMetadata's handler does not reach, so a
+        /// failed save is logged here rather than ending the process.
         /// </summary>
         private void AsyncSaveMetadataFile(Object stateInfo)
         {
             VideoCacheTaskInfo info = (VideoCacheTaskInfo)stateInfo;
-            string XMLfile = CustomMetadataFile(info.filename);
-
-            if (XMLfile.Length > 0)
+            try
             {
-                SaveCustomMetadataFile(info.filename);
+                string XMLfile = CustomMetadataFile(info.filename);
+
+                if (XMLfile.Length > 0)
+                {
+                    SaveCustomMetadataFile(info.filename);
+                }
+            }
+            catch (Exception e)
+            {
+                eventwriter.Write(String.Format("Saving the metadata of {0} failed: {1}", info.filename, e.ToString()), EventLogEntryType.Error, false, "", "");
             }
         }
 

@@ -50,9 +50,6 @@ namespace TivoPublisherForWHS.Tests
                 window.Show();
             });
             if (!shown.WaitOne(30000)) { throw new TimeoutException("the console did not open"); }
-            // The tab's refresh timer ticks at once and fills the list from a pool thread; Mono's
-            // ListView breaks when that fill meets the test's first click, so let it finish.
-            Thread.Sleep(2000);
         }
 
         public ConsoleWindow Window { get { return window; } }

@@ -11,8 +11,11 @@ namespace TivoPublisherForWHS.Tests
     [Collection("service")]
     public class ConsoleTests
     {
+        private readonly ServiceFixture fixture;
+
         public ConsoleTests(ServiceFixture fixture)
         {
+            this.fixture = fixture;
             ServiceFixture.SetSetting("FirstRun", "false");
         }
 
@@ -33,6 +36,8 @@ namespace TivoPublisherForWHS.Tests
         {
             ClientsTests.Beacon("127.0.0.6", "Kitchen");
             ClientsTests.Beacon("127.0.0.7", "Attic");
+            ClientsTests.Beacon("127.0.0.10", "12345678901");
+            ClientsTests.Beacon("127.0.0.11", "99");
             using (ConsoleDriver console = new ConsoleDriver())
             {
                 ListViewItem kitchen = Row(console, "127.0.0.6");
@@ -42,6 +47,7 @@ namespace TivoPublisherForWHS.Tests
 
                 console.Raise(console.List, "OnColumnClick", new ColumnClickEventArgs(1));
                 console.Until(() => console.List.Items.IndexOf(Row(console, "127.0.0.7")) < console.List.Items.IndexOf(kitchen), "Attic sorts before Kitchen");
+                Assert.True(console.Ui(() => console.List.Items.IndexOf(Row(console, "127.0.0.11")) < console.List.Items.IndexOf(Row(console, "127.0.0.10"))), "99 sorts before 12345678901");
                 console.Raise(console.List, "OnColumnClick", new ColumnClickEventArgs(1));
                 console.Until(() => console.List.Items.IndexOf(Row(console, "127.0.0.7")) > console.List.Items.IndexOf(kitchen), "then after it");
             }
@@ -97,6 +103,47 @@ namespace TivoPublisherForWHS.Tests
                 // Only the clearing and the tab's own reading of the log since are left.
                 console.Until(() => console.List.Items.Count <= 2 && console.List.Items[0].SubItems[2].Text == "Clear Log", "only the clearing is left");
                 Assert.DoesNotContain("QueryServer", console.Ui(() => console.List.Items[console.List.Items.Count - 1].SubItems[4].Text));
+
+                // With no request logging, a log file that is gone leaves an empty list.
+                EventWriter serviceLog = (EventWriter)typeof(TivoPublisher).GetField("eventwriter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(fixture.Service);
+                serviceLog.isDebugMode = false;
+                try
+                {
+                    File.Delete(Path.Combine(fixture.Home, "service.log"));
+                    console.Click("Refresh");
+                    console.Until(() => console.List.Items.Count == 0, "the empty log shows no rows");
+                }
+                finally
+                {
+                    serviceLog.isDebugMode = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void RebuildCacheAndClearLogSayWhenTheServiceDoesNotAnswer()
+        {
+            ServiceFixture.SetSetting("port", "6199");
+            try
+            {
+                using (ConsoleDriver console = new ConsoleDriver())
+                {
+                    console.Click("Rebuild Cache");
+                    Form error = console.WaitForForm("Query Server");
+                    Assert.NotEqual("The caches are rebuilding.", console.Field<Label>(error, "TextLabel").Text);
+                    console.Press(error, "OK");
+                    console.WaitUntilClosed(error);
+
+                    console.Click("Log");
+                    console.Until(() => console.Button("Clear Log").Enabled, "the log view is shown");
+                    console.Click("Clear Log");
+                    console.Press(console.WaitForForm("Confirm"), "Yes");
+                    Assert.NotEmpty(console.Field<Label>(console.WaitForForm("Clear Log"), "TextLabel").Text);
+                }
+            }
+            finally
+            {
+                ServiceFixture.SetSetting("port", ServiceFixture.Port.ToString());
             }
         }
 

@@ -47,6 +47,13 @@ namespace TivoPublisherForWHS.Tests
             Assert.Equal("third.jpg", ServiceFixture.Join(next.SelectNodes("/TiVoContainer/Item/Details/Title")));
             Assert.Equal("2", next.SelectSingleNode("/TiVoContainer/ItemStart").InnerText);
             Assert.Equal("3", next.SelectSingleNode("/TiVoContainer/Details/TotalItems").InnerText);
+
+            XmlDocument back = ServiceFixture.GetXml("/TiVoConnect?Command=QueryContainer&Container=/photos&SortOrder=Title&ItemCount=-1&AnchorItem=/TiVoConnect/photos/third.jpg");
+            Assert.Equal("second.PNG", ServiceFixture.Join(back.SelectNodes("/TiVoContainer/Item/Details/Title")));
+            Assert.Equal("1", back.SelectSingleNode("/TiVoContainer/ItemStart").InnerText);
+            back = ServiceFixture.GetXml("/TiVoConnect?Command=QueryContainer&Container=/photos&SortOrder=Title&ItemCount=-5&AnchorItem=/TiVoConnect/photos/third.jpg&AnchorOffset=-1");
+            Assert.Equal("photo.jpg", ServiceFixture.Join(back.SelectNodes("/TiVoContainer/Item/Details/Title")));
+            Assert.Equal("0", back.SelectSingleNode("/TiVoContainer/ItemStart").InnerText);
         }
 
         [Fact]
@@ -79,6 +86,8 @@ namespace TivoPublisherForWHS.Tests
                 Assert.Contains("Meta\\written", titles);
                 Assert.Contains("|clip720|", "|" + titles + "|");
                 Assert.DoesNotContain("Videos\\", titles);
+                Assert.Equal("Sub|Sub|list.m3u|list.wpl|song.mp3|songlink.lnk|tune.flac", ServiceFixture.Join(ServiceFixture.Titles("/music&SortOrder=Title")));
+                Assert.Equal("Sub|Sub|tune.flac|songlink.lnk|song.mp3|list.wpl|list.m3u", ServiceFixture.Join(ServiceFixture.Titles("/music&SortOrder=!Title")));
             }
             finally
             {

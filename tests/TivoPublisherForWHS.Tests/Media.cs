@@ -19,7 +19,7 @@ namespace TivoPublisherForWHS.Tests
             Ffmpeg("-f lavfi -i sine=f=440:d=3 -metadata title=\"Song Title\" -metadata artist=\"An Artist\" -metadata album=\"An Album\" \"" + Path.Combine(music, "song.mp3") + "\"");
             Ffmpeg("-f lavfi -i sine=f=220:d=2 -metadata title=\"Flac Tune\" \"" + Path.Combine(music, "tune.flac") + "\"");
             File.Copy(Path.Combine(music, "song.mp3"), Path.Combine(music, "Sub", "inner.MP3"));
-            File.WriteAllText(Path.Combine(music, "list.m3u"), "#EXTM3U\r\n.\\tune.flac\r\n.\\song.mp3\r\n");
+            File.WriteAllText(Path.Combine(music, "list.m3u"), "#EXTM3U\r\n.\\tune.flac\r\nsong.mp3\r\n");
             File.WriteAllText(Path.Combine(music, "list.wpl"), "<?wpl version=\"1.0\"?><smil><body><seq><media src=\".\\song.mp3\"/><media src=\".\\tune.flac\"/></seq></body></smil>");
             Shortcut(Path.Combine(music, "folder.lnk"), Path.Combine(music, "Sub"));
             Shortcut(Path.Combine(music, "songlink.lnk"), Path.Combine(music, "song.mp3"));

@@ -51,6 +51,21 @@ namespace TivoPublisherForWHS.Tests
         }
 
         [Fact]
+        public void ASidecarThatCannotBeWrittenIsLoggedAndTheServiceGoesOn()
+        {
+            ServiceFixture.SetSetting("MetadataFolder", Path.Combine(metadataFolder, "told.xml", "below"));
+            ServiceFixture.Get("/TiVoConnect?Command=QueryContainer&Container=/videos/Show");
+            string log = string.Empty;
+            for (int i = 0; i < 60 && !log.Contains("Saving the metadata of"); i++)
+            {
+                Thread.Sleep(500);
+                log = ServiceFixture.Get("/TiVoConnect?Command=whsGetLog");
+            }
+            Assert.Contains("Saving the metadata of", log);
+            Assert.Contains("<TiVoServer>", ServiceFixture.Get("/TiVoConnect?Command=QueryServer"));
+        }
+
+        [Fact]
         public void ASidecarNewerThanTheVideoSuppliesItsDetails()
         {
             XmlDocument listing = ServiceFixture.GetXml("/TiVoConnect?Command=QueryContainer&Container=/videos/Meta");

@@ -141,6 +141,12 @@ namespace TivoPublisherForWHS.Tests
 
                     ClickLink(console, "Stop Service", 0);
                     console.Until(() => Status(console).EndsWith("Stopped"), "the service stops");
+
+                    // A Stop that the service control manager refuses is shown, not thrown.
+                    ClickLink(console, "Stop Service", 0);
+                    Form refused = console.WaitForForm("");
+                    Assert.Contains("is not running", console.Ui(() => refused.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(refused).ToString()));
+                    console.Ui(() => refused.Close());
                 }
             }
             finally
@@ -184,6 +190,11 @@ namespace TivoPublisherForWHS.Tests
             Directory.CreateDirectory(withoutFile);
             Directory.CreateDirectory(withFile);
             File.WriteAllText(Path.Combine(withFile, "hdphotos.jnlp"), "<jnlp/>");
+            // Java Web Start's key without a CurrentVersion still counts as no Java.
+            lock (typeof(Microsoft.Win32.Registry))
+            {
+                Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\JavaSoft\Java Web Start").Close();
+            }
             try
             {
                 foreach (string folder in new string[] { withoutFile, withFile })

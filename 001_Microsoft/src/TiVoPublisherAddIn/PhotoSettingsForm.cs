@@ -222,7 +222,8 @@ namespace TiVoPublisherAddIn
 			HdPhotosCheckBox.Checked = Convert.ToBoolean( registry.GetRegistryValue( "EnableHDPhotos", "False" ) );
 			HmePathTextBox.Text = registry.GetRegistryValue( "HDPhotoLaunchPath", "" );
 			string javaStatus = GetJavaStatus( );
-			// An empty string means the Java Web Start registry key was not found.
+			// An empty string means the Java Web Start registry key was not found, or holds no
+			// CurrentVersion.
 			if ( javaStatus.Length > 0 )
 			{
 				JavaStatusLabel.Text = "Java Version: " + javaStatus;
@@ -241,7 +242,7 @@ namespace TiVoPublisherAddIn
 			RegistryKey SK = RK.OpenSubKey( @"Software\JavaSoft\Java Web Start" );
 			if ( SK != null )
 			{
-				version = SK.GetValue( "CurrentVersion" ).ToString( );
+				version = SK.GetValue( "CurrentVersion", String.Empty ).ToString( );
 				SK.Close( );
 			}
 			RK.Close( );

@@ -45,8 +45,8 @@ namespace TivoPublisherForWHS
             // Determine whether the type being compared is a numeric type.
             if (regex.Match(strX).Success && regex.Match(strY).Success)
             {
-                // Digit strings that overflow Int32 make Convert.ToInt32 throw.
-                returnVal = Convert.ToInt32(strX).CompareTo(Convert.ToInt32(strY));
+                // Compared as decimals, which hold far longer digit strings than Int32.
+                returnVal = Convert.ToDecimal(strX).CompareTo(Convert.ToDecimal(strY));
             }
             else if (DateTime.TryParse(strX, out dateX) && DateTime.TryParse(strY, out dateX))
             {

@@ -53,9 +53,11 @@ namespace TivoPublisherForWHS
         {
             if (writeToEventLog)
             {
-                EventLog el = new EventLog();
-                el.Source = _source;
-                el.WriteEntry(message, entryType);
+                using (EventLog el = new EventLog())
+                {
+                    el.Source = _source;
+                    el.WriteEntry(message, entryType);
+                }
             }
 
             //write to the debug log
@@ -98,44 +100,51 @@ namespace TivoPublisherForWHS
                         XmlNode lastMessageNode = null;
                         DateTime dt;
 
-                        // The reader is closed only when the loop finishes, so an exception mid-read
-                        // leaves the file open.
+                        // The reader is closed even when reading throws, so the error can be logged
+                        // to the same file below.
                         StreamReader reader = File.OpenText(_debugFile);
-                        string line = null;
-                        while ((line = reader.ReadLine()) != null)
+                        try
                         {
-                            string[] split = line.Split(new Char[] { '|' });
-                            // A line that does not start with a date continues the previous message,
-                            // because a message containing line breaks spans several lines.
-                            if (!DateTime.TryParse(split[0], out dt))
+                            string line = null;
+                            while ((line = reader.ReadLine()) != null)
                             {
-                                //This must be a leftover from a multiline entry so just append it
-                                lastMessageNode.InnerText += split[0];
-                                continue;
+                                string[] split = line.Split(new Char[] { '|' });
+                                // A line that does not start with a date continues the previous
+                                // message, because a message containing line breaks spans several
+                                // lines.
+                                if (!DateTime.TryParse(split[0], out dt))
+                                {
+                                    //This must be a leftover from a multiline entry so just append it
+                                    lastMessageNode.InnerText += split[0];
+                                    continue;
+                                }
+
+                                XmlElement entry = xmldoc.CreateElement("Entry");
+                                entries.AppendChild(entry);
+
+                                // Entries with fewer fields get only the elements they have; a
+                                // message containing '|' is cut at the first pipe.
+                                entry.AppendChild(XmlTextNode(xmldoc, "DateTime", split[0]));
+                                if (split.Length >= 2)
+                                    entry.AppendChild(XmlTextNode(xmldoc, "entryType", split[1]));
+                                if (split.Length >= 3)
+                                    lastMessageNode = entry.AppendChild(XmlTextNode(xmldoc, "message", split[2]));
+                                if (split.Length >= 4)
+                                    entry.AppendChild(XmlTextNode(xmldoc, "address", split[3]));
+                                if (split.Length >= 5)
+                                    entry.AppendChild(XmlTextNode(xmldoc, "request", split[4]));
                             }
-
-                            XmlElement entry = xmldoc.CreateElement("Entry");
-                            entries.AppendChild(entry);
-
-                            // Entries with fewer fields get only the elements they have; a message
-                            // containing '|' is cut at the first pipe.
-                            entry.AppendChild(XmlTextNode(xmldoc, "DateTime", split[0]));
-                            if (split.Length >= 2)
-                                entry.AppendChild(XmlTextNode(xmldoc, "entryType", split[1]));
-                            if (split.Length >= 3)
-                                lastMessageNode = entry.AppendChild(XmlTextNode(xmldoc, "message", split[2]));
-                            if (split.Length >= 4)
-                                entry.AppendChild(XmlTextNode(xmldoc, "address", split[3]));
-                            if (split.Length >= 5)
-                                entry.AppendChild(XmlTextNode(xmldoc, "request", split[4]));
                         }
-                        reader.Close();
+                        finally
+                        {
+                            reader.Close();
+                        }
                     }
                 }
             }
             catch (System.Exception err)
             {
-                // Logging the failure appends to the same file being read.
+                // The reader is closed by now, so the failure can be appended to the same file.
                 Write(err.ToString(), EventLogEntryType.Error);
             }
 

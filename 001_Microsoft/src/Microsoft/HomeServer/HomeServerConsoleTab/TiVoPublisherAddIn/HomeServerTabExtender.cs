@@ -147,7 +147,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
                 clearLogButton = new ConsoleToolBarButton("Clear Log");
                 clearLogButton.Image = Resources.remove_tb.ToBitmap();
                 clearLogButton.Click += new EventHandler(clearLogButton_Click);
-                clearLogButton.Enabled=viewmode == ViewMode.Clients;
+                clearLogButton.Enabled=viewmode == ViewMode.Log;
                 clearLogButton.MouseLeave += new EventHandler(consoleToolBarButtons_MouseLeave);
                 clearLogButton.MouseEnter += new EventHandler(consoleToolBarButtons_MouseEnter);
                 toolBar.Items.Add(clearLogButton);
@@ -222,9 +222,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
 
                 //Update the data on a timer.
                 refreshTimerCallback = new TimerCallback(this.OnTimerCallback);
-                // Due time 0 fires the first tick at once, so the clients list is fetched twice on
-                // startup: once just above and once from the timer. The callback runs on a thread
-                // pool thread, not the UI thread.
+                // Due time 0 fires the first tick at once; the callback runs on a thread pool
+                // thread and hands the refresh on to the tab's own thread once the tab is shown.
                 refreshTimer = new System.Threading.Timer(refreshTimerCallback, null, 0, 60000);
 
             CheckFirstRun();
@@ -357,8 +356,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
                         listView.Sorting = SortOrder.Descending;
                         // The service answers with XML that DataSet.ReadXml turns into an "Entry"
                         // table. If the log is empty and no Entry element comes back, dt is null
-                        // and the loop throws; the catch below logs that and the list keeps its
-                        // old rows.
+                        // and the list is emptied.
                         pageData = webClient.DownloadData("http://" + GetServerIPAddress() + ":" + port.ToString() + "/TiVoConnect?Command=whsGetLog");
                         stream = new MemoryStream(pageData);
                         ds = new DataSet();
@@ -369,7 +367,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
 
                         items.Clear();
 
-                        for (i = 0; i < dt.Rows.Count; i++)
+                        for (i = 0; dt != null && i < dt.Rows.Count; i++)
                         {
                             dr = dt.Rows[i];
                             item = new ListViewItem(dr["DateTime"].ToString());
@@ -613,14 +611,20 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
         //Rebuilds the video and episode metadata caches
         private void cacheButton_Click(object sender, EventArgs e)
         {
-            Int32 port = GetPort();
-            WebClient webClient = new WebClient();
+            try
+            {
+                Int32 port = GetPort();
+                WebClient webClient = new WebClient();
 
-            // The reply body is ignored; any HTTP error throws out of this handler because nothing
-            // here catches it.
-            webClient.DownloadData("http://" + GetServerIPAddress() + ":" + port.ToString() + "/TiVoConnect?Command=whsRebuildCache");
+                // The reply body is ignored; an HTTP error or a stopped service is shown instead.
+                webClient.DownloadData("http://" + GetServerIPAddress() + ":" + port.ToString() + "/TiVoConnect?Command=whsRebuildCache");
 
-            QMessageBox.Show("TiVo Server", "The caches are rebuilding.", "Query Server", MessageBoxButtons.OK, MessageBoxIcon.None);
+                QMessageBox.Show("TiVo Server", "The caches are rebuilding.", "Query Server", MessageBoxButtons.OK, MessageBoxIcon.None);
+            }
+            catch (Exception exception)
+            {
+                QMessageBox.Show("Error", exception.Message, "Query Server", MessageBoxButtons.OK, MessageBoxIcon.None);
+            }
         }
 
         private void clearLogButton_Click(object sender, EventArgs e)
@@ -629,14 +633,21 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
 
             if (result == DialogResult.Yes)
             {
-                Int32 port = GetPort();
-                WebClient webClient = new WebClient();
+                try
+                {
+                    Int32 port = GetPort();
+                    WebClient webClient = new WebClient();
 
-                // The request is sent only after a Yes; then the list is reloaded so the cleared
-                // log shows up at once.
-                webClient.DownloadData("http://" + GetServerIPAddress() + ":" + port.ToString() + "/TiVoConnect?Command=whsClearLog");
+                    // The request is sent only after a Yes; then the list is reloaded so the
+                    // cleared log shows up at once. A stopped service is shown instead.
+                    webClient.DownloadData("http://" + GetServerIPAddress() + ":" + port.ToString() + "/TiVoConnect?Command=whsClearLog");
 
-                RefreshListView();
+                    RefreshListView();
+                }
+                catch (Exception exception)
+                {
+                    QMessageBox.Show("Error", exception.Message, "Clear Log", MessageBoxButtons.OK, MessageBoxIcon.None);
+                }
             }
         }
 
@@ -698,9 +709,19 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
         //Handles the refresh timer's callback
         private void OnTimerCallback(object state)
         {
+            // The timer ticks on a thread pool thread, so the tick is handed on to the thread
+            // that owns the controls; while the tab has no window there is nothing to refresh.
+            if (!tabControl.IsHandleCreated)
+            {
+                return;
+            }
+            if (tabControl.InvokeRequired)
+            {
+                tabControl.BeginInvoke(new TimerCallback(OnTimerCallback), state);
+                return;
+            }
             // Only the clients view refreshes on its own; the log view changes only on Refresh,
-            // Clear Log or a mode switch. These calls reach the controls from a thread pool
-            // thread.
+            // Clear Log or a mode switch.
             if (viewmode == ViewMode.Clients)
             {
                 RefreshListView();
@@ -823,6 +844,7 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
 
                 eventwriter.Write("Open Firewall TCP port " + GetPort().ToString() + " = " + ret, EventLogEntryType.Information);
 
+                process.Dispose();
                 process = new Process();
                 process.StartInfo.FileName = "netsh.exe";
                 // The second rule is a fixed UDP port 2190, named separately from the TCP rule.
@@ -911,7 +933,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
                 }
             }
 
-            return ipaddress;
+            // Callers put the address in a URL, where an IPv6 address goes in brackets.
+            return ipaddress.Contains(":") ? "[" + ipaddress + "]" : ipaddress;
         }
         #endregion
     }

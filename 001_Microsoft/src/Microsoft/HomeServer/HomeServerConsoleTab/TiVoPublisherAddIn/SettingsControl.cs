@@ -387,11 +387,33 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
         }
 
         /// <summary>
-        /// Called by the timer on a thread-pool thread.
+        /// Called by the timer on a thread-pool thread, and handed on to the thread that owns the
+        /// controls; while the page has no window there is nothing to show.
         /// </summary>
         private void OnTimerCallback(Object state)
         {
+            if (!IsHandleCreated)
+            {
+                return;
+            }
+            if (InvokeRequired)
+            {
+                BeginInvoke(new TimerCallback(OnTimerCallback), state);
+                return;
+            }
             RefreshServiceStatus();
+        }
+
+        /// <summary>
+        /// Stops the status timer with the page, so it no longer polls the services.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && serviceTimer != null)
+            {
+                serviceTimer.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         /// <summary>
@@ -452,11 +474,13 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
                 if (GetServiceStatus() == "Running")
                 {
                     //alert the service to refresh the settings
-                    WebClient client = new WebClient();
-                    // The reply body is not used. An error status or an unreachable address
-                    // throws, which makes Commit return false even though the settings are already
-                    // saved.
-                    Byte[] ignored = client.DownloadData("http://" + GetServerIPAddress() + ":" + publishPort +"/TiVoConnect?Command=whsRefreshSettings");
+                    using (WebClient client = new WebClient())
+                    {
+                        // The reply body is not used. An error status or an unreachable address
+                        // throws, which makes Commit return false even though the settings are
+                        // already saved.
+                        Byte[] ignored = client.DownloadData("http://" + GetServerIPAddress() + ":" + publishPort +"/TiVoConnect?Command=whsRefreshSettings");
+                    }
                 }
 
                
@@ -523,6 +547,13 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
             musicContainerEditBox.Text = registry.GetRegistryValue("MusicContainerName", "Music on Windows Home Server");
             photosContainerEditBox.Text = registry.GetRegistryValue("PhotosContainerName", "Photos on Windows Home Server");
             videosContainerEditBox.Text = registry.GetRegistryValue("VideosContainerName", "Videos on Windows Home Server");
+            photoCacheFolderEditBox.Text = registry.GetRegistryValue("PhotoCacheFolder", "");
+            metadataCacheFolderEditBox.Text = registry.GetRegistryValue("MetadataFolder", "");
+
+            // Selected as the constructor selects it: the stored address, none when this host no
+            // longer has it, or the first one when none is stored.
+            string ipAddress = registry.GetRegistryValue("ipAddress", "");
+            ipDropDown.SelectedIndex = (ipAddress.Length > 0) ? ipDropDown.FindStringExact(ipAddress) : 0;
         }
 
         /// <summary>
@@ -533,20 +564,30 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
         {
             Registry registry = new Registry();
             String serviceName = registry.GetRegistryValue("ServiceName", "TiVo Publisher for WHS");
-            ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
-
-            foreach (ServiceController service in services)
+            // A service that is in a pending state, or that this user may not control, makes
+            // Start throw; that is shown and logged instead of escaping the click.
+            try
             {
-                if (service.DisplayName == serviceName)
+                ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
+
+                foreach (ServiceController service in services)
                 {
-                    service.Start();
-                    break;
+                    if (service.DisplayName == serviceName)
+                    {
+                        service.Start();
+                        break;
+                    }
                 }
             }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.ToString());
+                eventwriter.Write(ex.ToString(), EventLogEntryType.Error);
+            }
 
-            // RefreshControls also reloads the port, check boxes and library names from the stored
-            // values, so unapplied edits to those fields are replaced. The status read here may
-            // still be a pending state; the timer picks up the final one.
+            // RefreshControls also reloads the port, address, check boxes, library names and
+            // folders from the stored values, so unapplied edits to those fields are replaced. The
+            // status read here may still be a pending state; the timer picks up the final one.
             RefreshControls();
         }
 
@@ -558,15 +599,25 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
         {
             Registry registry = new Registry();
             String serviceName = registry.GetRegistryValue("ServiceName", "TiVo Publisher for WHS");
-            ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
-
-            foreach (ServiceController service in services)
+            // A service that is in a pending state, or that this user may not control, makes
+            // Stop throw; that is shown and logged instead of escaping the click.
+            try
             {
-                if (service.DisplayName == serviceName)
+                ServiceController[] services = System.ServiceProcess.ServiceController.GetServices();
+
+                foreach (ServiceController service in services)
                 {
-                    service.Stop();
-                    break;
+                    if (service.DisplayName == serviceName)
+                    {
+                        service.Stop();
+                        break;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.ToString());
+                eventwriter.Write(ex.ToString(), EventLogEntryType.Error);
             }
 
             RefreshControls();
@@ -690,7 +741,8 @@ namespace Microsoft.HomeServer.HomeServerConsoleTab.TiVoPublisherAddIn
 
             }
 
-            return ipAddress;
+            // Callers put the address in a URL, where an IPv6 address goes in brackets.
+            return ipAddress.Contains(":") ? "[" + ipAddress + "]" : ipAddress;
         }
 
 
