@@ -33,7 +33,6 @@ namespace TivoPublisherForWHS
     private HttpListener http;
     private Socket socket;
     private UdpClient udpListen = new UdpClient();
-    private UdpClient udp = new UdpClient();
     // beacon
     private System.Threading.Timer beaconTimer;
     private TimerCallback beaconTimerCallback;
@@ -143,11 +142,6 @@ namespace TivoPublisherForWHS
       if (socket != null)
       {
         socket = null;
-      }
-      if (udp != null)
-      {
-        udp.Close();
-        udp = null;
       }
       if (udpListen != null)
       {
