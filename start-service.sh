@@ -12,7 +12,7 @@ export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$HOME/.tivopublisher/registry}"
 only_register=false
 if [ "${1:-}" = register ]; then only_register=true; shift; fi
 port="${1:-6103}"
-exe="$here/002_TivoPublisherForWHS/bin/Debug/net48/TivoPublisherForWHS.exe"
+exe="$here/src/TivoPublisherForWHS/bin/Debug/net48/TivoPublisherForWHS.exe"
 reg() { mono "$here/stubs/reg/bin/Debug/net48/reg.exe" add "$1" /v "$2" /d "$3" > /dev/null; }
 product='HKLM\Software\evvabex.net\TivoPublisherForWHS'
 reg "$product" local true
