@@ -8,7 +8,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S11 admin commands and S12 the watched roots.
+    /// The admin commands and the watched roots.
     /// </summary>
     [Collection("service")]
     public class AdminTests

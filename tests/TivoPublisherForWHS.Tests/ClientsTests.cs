@@ -9,7 +9,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S10 hearing recorders, and the clients list with its per-recorder settings (S11).
+    /// Hearing recorders, and the clients list with its per-recorder settings.
     /// </summary>
     [Collection("service")]
     public class ClientsTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// A1 to A6: the add-in's tab in the console stand-in, against the running service.
+    /// The add-in's tab in the console stand-in, against the running service.
     /// </summary>
     [Collection("service")]
     public class ConsoleTests

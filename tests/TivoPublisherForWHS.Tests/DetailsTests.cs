@@ -4,7 +4,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S5 item details, S6 formats and S7 the TvBus recording details.
+    /// Item details, formats and the TvBus recording details.
     /// </summary>
     [Collection("service")]
     public class DetailsTests

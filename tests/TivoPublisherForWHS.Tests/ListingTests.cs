@@ -4,7 +4,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S4: folder listings of music, photos and videos.
+    /// Folder listings of music, photos and videos.
     /// </summary>
     [Collection("service")]
     public class ListingTests

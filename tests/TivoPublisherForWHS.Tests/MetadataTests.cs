@@ -7,8 +7,8 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S9: the sidecar XML of videos, written when MetadataCache is on and read when newer than
-    /// the video.
+    /// The sidecar XML of videos, written when MetadataCache is on and read when newer than the
+    /// video.
     /// </summary>
     [Collection("service")]
     public class MetadataTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S1, S2, S3, S14 and the beacon the service sends.
+    /// Start, QueryServer, the root container, stop, and the beacon the service sends.
     /// </summary>
     [Collection("service")]
     public class ServiceTests

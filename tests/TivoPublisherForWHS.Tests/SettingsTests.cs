@@ -6,7 +6,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// A7 to A10: the tab's first run, the settings page and its photo and video dialogs, with
+    /// The tab's first run, the settings page and its photo and video dialogs, with
     /// the service control and netsh stand-ins.
     /// </summary>
     [Collection("service")]

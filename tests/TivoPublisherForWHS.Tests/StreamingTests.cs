@@ -7,7 +7,7 @@ using Xunit;
 namespace TivoPublisherForWHS.Tests
 {
     /// <summary>
-    /// S8: files sent as they are, resized, or transcoded through the ffmpeg stand-in.
+    /// Files sent as they are, resized, or transcoded through the ffmpeg stand-in.
     /// </summary>
     [Collection("service")]
     public class StreamingTests
