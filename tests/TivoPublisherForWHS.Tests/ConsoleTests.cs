@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -100,8 +101,9 @@ namespace TivoPublisherForWHS.Tests
                 console.Click("Clear Log");
                 Form confirm = console.WaitForForm("Confirm");
                 console.Press(confirm, "Yes");
-                // Only the clearing and the tab's own reading of the log since are left.
-                console.Until(() => console.List.Items.Count <= 2 && console.List.Items[0].SubItems[2].Text == "Clear Log", "only the clearing is left");
+                // Only the clearing and the tab's own reading of the log since are left; newest first,
+                // so the reading comes first when it falls in a later second.
+                console.Until(() => console.List.Items.Count <= 2 && console.List.Items.Cast<ListViewItem>().Any(item => item.SubItems[2].Text == "Clear Log"), "only the clearing is left");
                 Assert.DoesNotContain("QueryServer", console.Ui(() => console.List.Items[console.List.Items.Count - 1].SubItems[4].Text));
 
                 // With no request logging, a log file that is gone leaves an empty list.
